@@ -65,7 +65,7 @@ namespace TracerWPF
         {
             try
             {
-                string endpoint = "https://licensing.example".TrimEnd('/') + "/api/license/validate";
+                string endpoint = AppSettings.ApiBaseUrl.TrimEnd('/') + "/api/license/validate";
 
                 using var request = new HttpRequestMessage(HttpMethod.Get, endpoint);
                 request.Headers.Add("X-License-Key", key);

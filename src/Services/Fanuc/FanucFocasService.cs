@@ -30,6 +30,11 @@ public class FanucFocasService : IDisposable
             if (ret != Focas1.EW_OK)
                 throw new InvalidOperationException($"Connessione FOCAS non riuscita (codice {ret})");
             _connected = true;
+
+            var sys = new Focas1.ODBSYS();
+            if (Focas1.cnc_sysinfo(_handle, sys) == Focas1.EW_OK)
+                CncInfo = $"CNC {Focas1.DecodeFixedAscii(sys.cnc_type)}, serie {Focas1.DecodeFixedAscii(sys.series)}, " +
+                          $"versione {Focas1.DecodeFixedAscii(sys.version)}";
         });
 
     /// <summary>

@@ -28,9 +28,9 @@ internal class FocasWorker : IDisposable
 
     public Task<T> RunAsync<T>(Func<T> func)
     {
-        // No TaskCreationOptions are given, so awaiting continuations may run inline on the worker
-        // thread.
-        var tcs = new TaskCompletionSource<T>();
+        // Continuations run off the worker thread, so a caller that awaits and then disposes does
+        // not join the worker from its own thread.
+        var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         // This throws if the worker has been disposed.
         _queue.Add(() =>
         {
