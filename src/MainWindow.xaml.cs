@@ -56,11 +56,18 @@ namespace TracerWPF
             PrgScan.Value = 0;
             TxtScanStatus.Text = "Scansione in corso...";
 
-            var found = await FanucScanner.ScanAsync(prefix, progress: new Progress<int>(p => PrgScan.Value = p));
-            foreach (var machine in found.Where(m => _cards.All(c => c.Machine.IpAddress != m.IpAddress)))
-                AddMachine(machine);
+            try
+            {
+                var found = await FanucScanner.ScanAsync(prefix, progress: new Progress<int>(p => PrgScan.Value = p));
+                foreach (var machine in found.Where(m => _cards.All(c => c.Machine.IpAddress != m.IpAddress)))
+                    AddMachine(machine);
 
-            TxtScanStatus.Text = $"Trovate {found.Count} macchine Fanuc.";
+                TxtScanStatus.Text = $"Trovate {found.Count} macchine Fanuc.";
+            }
+            catch (Exception ex)
+            {
+                TxtScanStatus.Text = $"Scansione non riuscita: {ex.Message}";
+            }
             BtnScan.IsEnabled = true;
         }
 

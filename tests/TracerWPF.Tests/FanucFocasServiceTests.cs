@@ -60,4 +60,17 @@ public class FanucFocasServiceTests
 
         Assert.Equal(expected, await service.ReadHealthStatusAsync());
     }
+
+    [Fact]
+    public async Task WorkerDisposedDuringALongCallStillRunsWhatWasQueued()
+    {
+        var worker = new FocasWorker();
+        var slow = worker.RunAsync(() => Thread.Sleep(2500));
+        var queued = worker.RunAsync(() => 7);
+
+        worker.Dispose();
+
+        await slow;
+        Assert.Equal(7, await queued);
+    }
 }

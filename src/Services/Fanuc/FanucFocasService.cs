@@ -238,9 +238,9 @@ public class FanucFocasService : IDisposable
 
     public void Dispose()
     {
-        // The handle is freed directly on the calling thread, not through the worker, and any
-        // exception is swallowed so Dispose never throws.
-        if (_connected) { try { Focas1.cnc_freelibhndl(_handle); } catch { } }
+        // The handle is freed on the worker after the calls already queued, and any exception is
+        // swallowed so Dispose never throws.
+        try { _ = DisconnectAsync(); } catch { }
         _worker.Dispose();
     }
 }

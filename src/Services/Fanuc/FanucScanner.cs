@@ -104,6 +104,7 @@ public static class FanucScanner
             Focas1.cnc_freelibhndl(handle);
             return true;
         }
-        catch { return false; }
+        // A missing or wrong-bitness library is a setup error, not a host without FOCAS.
+        catch (Exception ex) when (ex is not DllNotFoundException and not BadImageFormatException) { return false; }
     }
 }

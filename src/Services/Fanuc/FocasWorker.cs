@@ -44,10 +44,9 @@ internal class FocasWorker : IDisposable
 
     public void Dispose()
     {
-        // The wait is capped at 2 s, so a hung native call does not block Dispose. A task still
-        // queued after that is never completed.
+        // The wait is capped at 2 s, so a hung native call does not block Dispose. A worker still
+        // busy after that keeps the queue, drains it and ends on its own.
         _queue.CompleteAdding();
-        _thread.Join(2000);
-        _queue.Dispose();
+        if (_thread.Join(2000)) _queue.Dispose();
     }
 }
