@@ -71,14 +71,14 @@ internal static class Focas1
         // Returning IntPtr.Zero hands every other library back to the default search.
         if (libraryName != Dll) return IntPtr.Zero;
 
-        string appFolder = Path.Combine(AppContext.BaseDirectory, Dll);
-        if (NativeLibrary.TryLoad(appFolder, out IntPtr handle))
+        string dllPath = Path.Combine(AppContext.BaseDirectory, Dll);
+        if (NativeLibrary.TryLoad(dllPath, out IntPtr handle))
             return handle;
 
         // The app-folder DLL is the only one tried, and a load failure here, including a bitness
         // mismatch, surfaces as DllNotFoundException.
         throw new DllNotFoundException(
-            $"Impossibile caricare {Dll} dal percorso atteso: {appFolder}. " +
+            $"Impossibile caricare {Dll} dal percorso atteso: {dllPath}. " +
             "Verifica che il file esista li' (ricompilando il progetto viene copiato automaticamente " +
             "in quella cartella, vedi TracerWPF.csproj) e che sia la versione a 32 bit, coerente con " +
             "<PlatformTarget>x86</PlatformTarget> nel file .csproj.");
