@@ -21,7 +21,7 @@ public class FanucFocasService : IDisposable
 
     // ---------------------------------------------------------------- connessione
 
-    public Task ConnectAsync(string ipAddress, int port = 8193, int timeoutSeconds = 10)
+    public Task ConnectAsync(string ipAddress, int port = FanucScanner.FocasPort, int timeoutSeconds = 10)
         => _worker.RunAsync(() =>
         {
             // The handle is written straight into the field, so a failed connect can still leave a

@@ -10,7 +10,7 @@ namespace TracerWPF.Services.Fanuc;
 /// </summary>
 public static class FanucScanner
 {
-    private const int FocasPort = 8193;
+    internal const int FocasPort = 8193;
     private const int ConnectTimeoutMs = 1000;
     private const int ProbeTimeoutSeconds = 3;
     /// <summary>
